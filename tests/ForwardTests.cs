@@ -8,9 +8,12 @@ namespace WslManager.Tests
 {
     public class ForwardTests
     {
-        static ForwardRule Rule(int listen, int target, string distro, bool enabled)
+        /// <summary>A fresh state with the distribution Dev registered and these rule lines saved.</summary>
+        static void DevWith(params string[] rules)
         {
-            return new ForwardRule { ListenPort = listen, TargetPort = target, Distro = distro, Enabled = enabled };
+            TestEnv.Fresh();
+            TestEnv.Register("Dev");
+            WslCommands.SaveRules(rules.Select(ForwardRule.Parse).ToList());
         }
 
         /// <summary>The listen port and connect address of each proxy in netsh's table, sorted.</summary>
@@ -40,10 +43,8 @@ namespace WslManager.Tests
         [Fact]
         public void SyncAppliesEnabledRulesAndSkipsTheRest()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
+            DevWith("8080|80|Dev|1", "8081|81|Dev|0", "8082|82|Ghost|1");
             WslCommands.AddProxy(8081, "127.9.9.9", 81);
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true), Rule(8081, 81, "Dev", false), Rule(8082, 82, "Ghost", true) });
             Ui.Run(ui =>
             {
                 string ip = WslCommands.GetDistroIp("Dev");
@@ -61,8 +62,7 @@ namespace WslManager.Tests
         [Fact]
         public void AddSavesAndAppliesAndRefusesTakenOrBadPorts()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
+            DevWith();
             Ui.Run(ui =>
             {
                 ui.Expect("添加端口转发", Ports("8080", "80"));
@@ -84,9 +84,7 @@ namespace WslManager.Tests
         [Fact]
         public void EditMovesTheProxyAndRefusesAnotherRulesPort()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true), Rule(8081, 81, "Dev", true) });
+            DevWith("8080|80|Dev|1", "8081|81|Dev|1");
             WslCommands.SyncAll();
             Ui.Run(ui =>
             {
@@ -110,9 +108,7 @@ namespace WslManager.Tests
         [Fact]
         public void DeleteRemovesRuleProxyAndFirewall()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true) });
+            DevWith("8080|80|Dev|1");
             WslCommands.SyncAll();
             Ui.Run(ui =>
             {
@@ -128,9 +124,7 @@ namespace WslManager.Tests
         [Fact]
         public void GridHeaderAndProxyTextShowTheState()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true), Rule(8081, 81, "Dev", false) });
+            DevWith("8080|80|Dev|1", "8081|81|Dev|0");
             Ui.Run(ui =>
             {
                 string host = WslCommands.GetHostIp();
@@ -151,9 +145,7 @@ namespace WslManager.Tests
         [Fact]
         public void AutoFollowRebuildsAfterTheAddressChanges()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true) });
+            DevWith("8080|80|Dev|1");
             Ui.Run(ui =>
             {
                 string old = WslCommands.GetDistroIp("Dev");
@@ -176,9 +168,7 @@ namespace WslManager.Tests
         [Fact]
         public void StartupAppliesEnabledRules()
         {
-            TestEnv.Fresh();
-            TestEnv.Register("Dev");
-            WslCommands.SaveRules(new List<ForwardRule> { Rule(8080, 80, "Dev", true) });
+            DevWith("8080|80|Dev|1");
             Ui.Run(ui =>
             {
                 string ip = WslCommands.GetDistroIp("Dev");
