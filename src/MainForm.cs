@@ -678,6 +678,10 @@ namespace WslManager
                         if (!File.Exists(useTar))
                         {
                             LogLine("正在解压 " + Path.GetFileName(tar) + " ...");
+                            // tmpTar is set, before the file is created, only for a file this
+                            // run creates, marking it for removal after the import or when
+                            // unpacking fails partway.
+                            tmpTar = useTar;
                             using (var src = File.OpenRead(tar))
                             using (var dst = File.Create(useTar))
                             using (var gz = new GZipStream(src, CompressionMode.Decompress))
@@ -688,9 +692,6 @@ namespace WslManager
                                 int n;
                                 while ((n = gz.Read(buf, 0, buf.Length)) > 0) dst.Write(buf, 0, n);
                             }
-                            // tmpTar is set only for a file this run created, marking it for
-                            // removal after the import.
-                            tmpTar = useTar;
                             LogLine("解压完成：" + useTar);
                         }
                     }
@@ -722,6 +723,10 @@ namespace WslManager
                 catch (Exception ex)
                 {
                     LogLine("异常：" + ex.Message);
+                    if (tmpTar != null && File.Exists(tmpTar))
+                    {
+                        try { File.Delete(tmpTar); } catch { }
+                    }
                     DoneOp(false);
                 }
             });
@@ -731,7 +736,8 @@ namespace WslManager
         /// Builds one shell line run as root inside the distribution. useradd creates a home and
         /// bash shell, with errors hidden so an existing user does not stop the script. The user
         /// joins whichever of the sudo or wheel groups exists, and chpasswd sets the password.
-        /// /etc/wsl.conf is overwritten with a [user] default entry, and CREATED is printed last.
+        /// A [user] default entry is appended to /etc/wsl.conf, keeping the image's other settings,
+        /// and CREATED is printed last.
         /// user and pass are inserted as they stand inside the single-quoted echo and the outer
         /// double quotes.
         /// </summary>
@@ -742,7 +748,7 @@ namespace WslManager
                 "useradd -m -s /bin/bash " + user + " 2>/dev/null; " +
                 "for g in sudo wheel; do getent group $g >/dev/null 2>&1 && usermod -aG $g " + user + "; done; " +
                 "echo '" + user + ":" + pass + "' | chpasswd; " +
-                "printf '[user]\\ndefault=" + user + "\\n' > /etc/wsl.conf; " +
+                "printf '\\n[user]\\ndefault=" + user + "\\n' >> /etc/wsl.conf; " +
                 "echo CREATED";
             string o = WslCommands.RunExeText("wsl.exe", "-d " + name + " -u root -e sh -c \"" + script + "\"");
             LogLine(o);
@@ -1006,22 +1012,26 @@ namespace WslManager
 
             // Ports are checked only after OK closes the dialog, so an invalid entry discards the
             // whole edit and the user must reopen it.
-            if (dlg.ShowDialog(this) != DialogResult.OK) return null;
+            // The dialog is disposed once its values are read, on every way out.
+            using (dlg)
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return null;
 
-            int hp, tp;
-            // Accepts whole numbers 1 to 65535 after trimming; "0", "70000" or "80a" show a
-            // message and return null.
-            if (!int.TryParse(tHost.Text.Trim(), out hp) || hp < 1 || hp > 65535)
-            {
-                MessageBox.Show("监听端口无效，应为 1-65535");
-                return null;
+                int hp, tp;
+                // Accepts whole numbers 1 to 65535 after trimming; "0", "70000" or "80a" show a
+                // message and return null.
+                if (!int.TryParse(tHost.Text.Trim(), out hp) || hp < 1 || hp > 65535)
+                {
+                    MessageBox.Show("监听端口无效，应为 1-65535");
+                    return null;
+                }
+                if (!int.TryParse(tTarget.Text.Trim(), out tp) || tp < 1 || tp > 65535)
+                {
+                    MessageBox.Show("目标端口无效，应为 1-65535");
+                    return null;
+                }
+                return new ForwardRule { ListenPort = hp, TargetPort = tp, Distro = cb.SelectedItem.ToString(), Enabled = chk.Checked };
             }
-            if (!int.TryParse(tTarget.Text.Trim(), out tp) || tp < 1 || tp > 65535)
-            {
-                MessageBox.Show("目标端口无效，应为 1-65535");
-                return null;
-            }
-            return new ForwardRule { ListenPort = hp, TargetPort = tp, Distro = cb.SelectedItem.ToString(), Enabled = chk.Checked };
         }
 
         private void AddForward()

@@ -130,6 +130,10 @@ namespace WslManager.Tests
             Directory.CreateDirectory(img);
             File.Copy(TestEnv.RootfsTarGz, Path.Combine(img, "rootfs.tar.gz"));
             File.WriteAllText(Path.Combine(img, "rootfs.tar.xz"), "");
+            var gz = File.ReadAllBytes(TestEnv.RootfsTarGz);
+            var junk = new byte[gz.Length / 2];
+            new Random(1).NextBytes(junk);
+            File.WriteAllBytes(Path.Combine(img, "broken.tgz"), gz.Take(gz.Length / 2).Concat(junk).ToArray());
             Ui.Run(ui =>
             {
                 var boxes = ui.Find<GroupBox>(b => b.Text.StartsWith("方式二")).Controls.OfType<TextBox>().ToArray();
@@ -140,6 +144,10 @@ namespace WslManager.Tests
                 ui.Expect("提示", DialogResult.OK);
                 ui.Click("开始导入");
                 Assert.Empty(WslCommands.GetDistros());
+                boxes[0].Text = Path.Combine(img, "broken.tgz");
+                ui.Click("开始导入");
+                ui.WaitFor(() => ui.Status == "操作失败，详见日志", "the failed unpacking");
+                Assert.False(File.Exists(Path.Combine(img, "broken.tar")));
                 boxes[0].Text = Path.Combine(img, "rootfs.tar.gz");
                 ui.Click("开始导入");
                 ui.WaitFor(() => ui.Status == "操作完成", "the import");
