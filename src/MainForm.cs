@@ -262,15 +262,15 @@ namespace WslManager
             var bottom = new Panel { Dock = DockStyle.Fill };
             main.Controls.Add(bottom, 0, 2);
 
-            var tip = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(8, 6, 8, 4) };
-            bottom.Controls.Add(tip);
+            var btnBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(8, 6, 8, 4) };
+            bottom.Controls.Add(btnBar);
 
-            tip.Controls.Add(NewButton("添加转发", delegate { AddForward(); }));
-            tip.Controls.Add(NewButton("修改", delegate { EditForward(); }));
-            tip.Controls.Add(NewButton("删除选中", delegate { DeleteForward(); }));
+            btnBar.Controls.Add(NewButton("添加转发", delegate { AddForward(); }));
+            btnBar.Controls.Add(NewButton("修改", delegate { EditForward(); }));
+            btnBar.Controls.Add(NewButton("删除选中", delegate { DeleteForward(); }));
             // Syncs first and shows its result text, then RefreshAll so the grid and proxy text
             // show the rebuilt state.
-            tip.Controls.Add(NewButton("立即同步", delegate { SetStatus(WslCommands.SyncAll()); RefreshAll(); }));
+            btnBar.Controls.Add(NewButton("立即同步", delegate { SetStatus(WslCommands.SyncAll()); RefreshAll(); }));
 
             // Checked by default, so auto-follow is active unless the user turns it off.
             chkAuto = new CheckBox
