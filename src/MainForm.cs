@@ -126,9 +126,9 @@ namespace WslManager
                     foreach (var r in WslCommands.LoadRules()) { if (r.Enabled) { any = true; break; } }
                     if (any)
                     {
-                        string r2 = WslCommands.SyncAll();
+                        string result = WslCommands.SyncAll();
                         RefreshAll();
-                        SetStatus("启动时已应用规则 " + r2);
+                        SetStatus("启动时已应用规则 " + result);
                     }
                 }
             };
@@ -1157,9 +1157,9 @@ namespace WslManager
                     // not retry until the signature changes again; exceptions end the tick without
                     // a status message.
                     lastSig = sig;
-                    string r2 = WslCommands.SyncAll();
+                    string result = WslCommands.SyncAll();
                     RefreshAll();
-                    SetStatus("IP 变化，已自动重建：" + r2);
+                    SetStatus("IP 变化，已自动重建：" + result);
                 }
             }
             catch
