@@ -176,8 +176,8 @@ namespace WslManager
                 {
                     // Both streams are drained on separate tasks, so a process writing heavily to
                     // one pipe cannot stall while the other is being read.
-                    Task<byte[]> outT = System.Threading.Tasks.Task.Factory.StartNew<byte[]>(() => ReadAll(p.StandardOutput.BaseStream));
-                    Task<byte[]> errT = System.Threading.Tasks.Task.Factory.StartNew<byte[]>(() => ReadAll(p.StandardError.BaseStream));
+                    Task<byte[]> outT = Task.Factory.StartNew(() => ReadAll(p.StandardOutput.BaseStream));
+                    Task<byte[]> errT = Task.Factory.StartNew(() => ReadAll(p.StandardError.BaseStream));
                     // Waits at most 1,800,000 ms, which is 30 minutes, before collecting the
                     // decoded output.
                     p.WaitForExit(1800000);
